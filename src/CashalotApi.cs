@@ -77,4 +77,60 @@ namespace PelveNor
         public string strFiscalNumReturnCheck { get; set; }
     }
 
+    /// <summary>
+    /// Serves the fiscal jobs of JobReader through the cash register program's bridge, which it
+    /// creates once from the certificate settings.
+    /// </summary>
+    public class CashalotApi
+    {
+        private readonly CashaLotBridge bridge = new CashaLotBridge(JobConfig.pathToCert, JobConfig.passForCert);
+
+        /// <summary>
+        /// Fits JobReader.CashaLotProcessing; the bridge's answer is stored as the job's result, and
+        /// an unknown command or unreadable data ends in "error" with the reason in ErrorString.
+        /// </summary>
+        public void Processing(JobRequest data)
+        {
+            CashalotApiRsp rsp;
+            try
+            {
+                var job = JsonConvert.DeserializeObject<FiscalJobRequest>(JsonConvert.SerializeObject(data.job));
+                rsp = JsonConvert.DeserializeObject<CashalotApiRsp>(CallBridge(job));
+            }
+            catch (Exception ex)
+            {
+                rsp = new CashalotApiRsp() { ErrorString = ex.Message };
+            }
+            lock (JobReader.JobResultLocker)
+            {
+                JobReader.JobResult = new { jobid = data.jobid, result = rsp.Ret ? "success" : "error", data = rsp };
+            }
+        }
+
+        private string CallBridge(FiscalJobRequest job)
+        {
+            switch (job.command)
+            {
+                case "openshift":
+                    return bridge.OpenShift(job.rroFiscalNumber);
+                case "closeshift":
+                    return bridge.CloseShift(job.rroFiscalNumber);
+                case "servicein":
+                    return bridge.ServiceInput(job.rroFiscalNumber, decimal.Parse(job.sumVal, System.Globalization.CultureInfo.InvariantCulture));
+                case "serviceout":
+                    return bridge.ServiceOutput(job.rroFiscalNumber, decimal.Parse(job.sumVal, System.Globalization.CultureInfo.InvariantCulture));
+                case "check":
+                case "returncheck":
+                    var check = new
+                    {
+                        Lines = JsonConvert.DeserializeObject<List<ReceiptLine>>(job.strJSONData),
+                        Pay = JsonConvert.DeserializeObject<PayData>(job.payDataJSON)
+                    };
+                    return bridge.RegisterCheck(job.rroFiscalNumber, JsonConvert.SerializeObject(check), job.command == "returncheck" ? job.strFiscalNumReturnCheck : null);
+                default:
+                    throw new NotSupportedException("unknown command: " + job.command);
+            }
+        }
+    }
+
 }
