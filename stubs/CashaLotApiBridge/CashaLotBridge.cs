@@ -62,7 +62,7 @@ namespace CashaLotApiBridge
             var pay = check["Pay"];
             var paid = (decimal)pay["SumCash"] + (decimal)pay["SumPayByCard"] + (decimal)pay["SumPayByCredit"];
             if (paid < sum)
-                throw new InvalidOperationException("payments " + paid + " don't cover the sum " + sum);
+                throw new InvalidOperationException("payments " + Money(paid) + " don't cover the sum " + Money(sum));
             if (returnedNumFiscal != null && !sales.Contains(returnedNumFiscal))
                 throw new InvalidOperationException("no sale with fiscal number " + returnedNumFiscal);
             if (returnedNumFiscal == null)
@@ -84,7 +84,7 @@ namespace CashaLotApiBridge
                     shifts[numFiscal ?? ""] = shift = new Shift();
                 if (shift.Open != needsOpenShift)
                     throw new InvalidOperationException(shift.Open ? "shift is already open" : "shift is closed");
-                values["Sum"] = issue(shift).ToString("0.00", CultureInfo.InvariantCulture);
+                values["Sum"] = Money(issue(shift));
                 values["NumFiscal"] = (++lastNumFiscal).ToString();
                 values["Checks"] = shift.Checks.ToString();
             }
@@ -94,5 +94,7 @@ namespace CashaLotApiBridge
             }
             return JsonConvert.SerializeObject(new { Ret = error == String.Empty, ErrorString = error, Values = values });
         }
+
+        private static string Money(decimal sum) => sum.ToString("0.00", CultureInfo.InvariantCulture);
     }
 }

@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using JobServerStub;
+using Newtonsoft.Json.Linq;
+using PelveNor;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PelveNor.Tests
+{
+    /// <summary>
+    /// Runs JobReader.Execute with CashalotApi against the job server stand-in, as the main window
+    /// joins them.
+    /// </summary>
+    public class JobReaderTests : IDisposable
+    {
+        protected readonly BlockingCollection<string> results = new BlockingCollection<string>();
+        protected readonly StringBuilder log = new StringBuilder();
+        protected readonly string keyFile = Path.GetTempFileName();
+        protected readonly int port;
+        private readonly JobServer server;
+        private readonly CancellationTokenSource cancellation = new CancellationTokenSource();
+        private Task execute;
+
+        public JobReaderTests()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            server = new JobServer(port, "acme", "cashier", "secret", results.Add);
+            server.Start();
+            Assert.True(JobConfig.readArguments(new[] { "company=acme", "login=cashier", "password=secret", "url=http://127.0.0.1:" + port,
+                "fiscalname=kasa1", "fiscaltype=CashalotApiBridge", "pathtocrt=" + keyFile }));
+            JobReader.JobResult = null;
+        }
+
+        protected void Run(params string[] jobs)
+        {
+            foreach (var job in jobs)
+                server.Jobs.Enqueue(job);
+            var cashalot = new CashalotApi();
+            execute = Task.Run(() => JobReader.Execute(cancellation.Token, WriteLog, cashalot.Processing));
+        }
+
+        // A refused login is answered by putting the right password back, so that the retry succeeds.
+        private void WriteLog(string str, bool wcr)
+        {
+            lock (log) log.Append(str).Append(wcr ? "\n" : "");
+            if (str.StartsWith("Connect ERROR")) JobConfig.password = "secret";
+        }
+
+        protected JObject ResultOf(int jobid)
+        {
+            while (true)
+            {
+                Assert.True(results.TryTake(out var line, 20000), "no result for job " + jobid + "; log: " + log);
+                var result = JObject.Parse(line);
+                if ((int)result["jobResultId"] == jobid) return (JObject)result["jobResult"];
+            }
+        }
+
+        public void Dispose()
+        {
+            cancellation.Cancel();
+            execute?.Wait(60000);
+            server.Stop();
+            File.Delete(keyFile);
+        }
+
+        private static string Check(string command, string lines, string pay, string returned = null) =>
+            new JObject { ["command"] = command, ["rroFiscalNumber"] = "4000123456", ["strJSONData"] = lines, ["payDataJSON"] = pay,
+                ["strFiscalNumReturnCheck"] = returned }.ToString();
+
+        private const string OpenShift = "{\"command\":\"openshift\",\"rroFiscalNumber\":\"4000123456\"}";
+        private const string Lines = "[{\"Name\":\"Bread\",\"Quantity\":2,\"price\":12.50,\"Amount\":25.00},{\"Name\":\"Milk\",\"Quantity\":1,\"price\":31.20,\"Amount\":31.20}]";
+
+        [Fact]
+        public void ProgramServesJobsFromItsWindow()
+        {
+            server.Jobs.Enqueue(OpenShift);
+            var arguments = "PelveNor.exe company=acme login=cashier password=secret url=http://127.0.0.1:" + port +
+                " fiscalname=kasa1 fiscaltype=cashalotapibridge pathtocrt=" + keyFile;
+            using (var program = Process.Start(new ProcessStartInfo("mono", arguments) { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory }))
+            {
+                try
+                {
+                    Assert.Equal("1", (string)ResultOf(1)["data"]["Values"]["NumFiscal"]);
+                }
+                finally
+                {
+                    program.Kill();
+                }
+            }
+        }
+
+        [Fact]
+        public void EmptyQueueIsAnsweredWithPingOk()
+        {
+            Run();
+            Assert.Equal("ping ok", (string)ResultOf(0)["data"]);
+            Assert.Contains(" - OK\nВ роботi\n", log.ToString());
+        }
+
+        [Fact]
+        public void RefusedLoginIsLoggedAndRetried()
+        {
+            JobConfig.password = "wrong";
+            Run(OpenShift);
+            Assert.Equal("success", (string)ResultOf(1)["result"]);
+            Assert.Contains("Connect ERROR:(Unauthorized) wrong company, login or password", log.ToString());
+        }
+
+        [Fact]
+        public void OtherFiscalTypeIsAnsweredWithBadApiName()
+        {
+            JobConfig.fiscaltype = "otherapi";
+            Run(OpenShift);
+            var result = ResultOf(1);
+            Assert.Equal("error", (string)result["result"]);
+            Assert.Equal("bad api name", (string)result["data"]);
+        }
+
+        [Fact]
+        public void FiscalCommandsGoThroughTheBridge()
+        {
+            Run(OpenShift,
+                "{\"command\":\"servicein\",\"rroFiscalNumber\":\"4000123456\",\"sumVal\":\"100.50\"}",
+                "{\"command\":\"serviceout\",\"rroFiscalNumber\":\"4000123456\",\"sumVal\":\"40\"}",
+                Check("check", Lines, "{\"SumCash\":20,\"SumPayByCard\":30,\"SumPayByCredit\":6.20}"),
+                Check("returncheck", "[{\"Name\":\"Milk\",\"Quantity\":1,\"price\":31.20,\"Amount\":31.20}]", "{\"SumCash\":31.20}", "4"),
+                "{\"command\":\"closeshift\",\"rroFiscalNumber\":\"4000123456\"}");
+            var expected = new[] { "0.00", "100.50", "40.00", "56.20", "31.20", "25.00" };
+            for (var jobid = 1; jobid <= expected.Length; jobid++)
+            {
+                var result = ResultOf(jobid);
+                Assert.Equal("success", (string)result["result"]);
+                Assert.Equal(jobid.ToString(), (string)result["data"]["Values"]["NumFiscal"]);
+                Assert.Equal(expected[jobid - 1], (string)result["data"]["Values"]["Sum"]);
+            }
+        }
+
+        [Fact]
+        public void RefusedOrUnreadableDocumentsComeBackAsError()
+        {
+            Run(Check("check", Lines, "{\"SumCash\":100}"),
+                OpenShift,
+                Check("check", Lines, "{\"SumCash\":50}"),
+                Check("returncheck", Lines, "{\"SumCash\":100}", "99"),
+                "{\"command\":\"reprint\",\"rroFiscalNumber\":\"4000123456\"}",
+                Check("check", "[{\"Name\":", "{\"SumCash\":100}"));
+            var reasons = new[] { "shift is closed", null, "payments 50.00 don't cover the sum 56.20", "no sale with fiscal number 99", "unknown command: reprint", "Unexpected end" };
+            for (var jobid = 1; jobid <= reasons.Length; jobid++)
+            {
+                var result = ResultOf(jobid);
+                Assert.Equal(reasons[jobid - 1] == null ? "success" : "error", (string)result["result"]);
+                Assert.StartsWith(reasons[jobid - 1] ?? "", (string)result["data"]["ErrorString"]);
+            }
+        }
+    }
+}
