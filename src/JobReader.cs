@@ -295,12 +295,12 @@ namespace PelveNor
                             {
                                 // The price text is reversed and cut to its first six characters,
                                 // which keeps the last six characters of the original; each
-                                // character is then cast to a byte. The SetCost result is never
-                                // stored, so no job result is reported back for this command.
+                                // character is then cast to a byte.
                                 var res = new string(ResponceJobHeader.val.ToCharArray().Reverse().ToArray());
                                 if (res.Length > 6) res = res.Substring(0, 6);
                                 var bytecost = (res.ToCharArray().Select(r => (byte)r)).ToArray();
-                                SerialWeight.SetCost(bytecost, new SerialWeight() { PortName = JobConfig.weightPort });
+                                var val_res = SerialWeight.SetCost(bytecost, new SerialWeight() { PortName = JobConfig.weightPort });
+                                JobResult = new { jobid = ResponceJob.jobid, result = "success", data = val_res };
                             }
                             else if (ResponceJobHeader?.command == "getweight")
                             {

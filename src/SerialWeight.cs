@@ -65,9 +65,9 @@ namespace PelveNor
         public bool DtrEnable = true;
 
         /// <summary>
-        /// Writes a two-byte 0x00 prefix and then costbytes as given, so the caller must already
-        /// have the bytes in the order the scale expects. Any exception, including a failed Open,
-        /// is returned as status "error" with its message rather than thrown.
+        /// Writes a two-byte 0x00 prefix, the command byte 0x02 and then costbytes as given, so the
+        /// caller must already have the bytes in the order the scale expects. Any exception,
+        /// including a failed Open, is returned as status "error" with its message rather than thrown.
         /// </summary>
         public static WeightResult SetCost(byte[] costbytes, SerialWeight conf)
         {
@@ -93,8 +93,8 @@ namespace PelveNor
                         byte[] SEND_CHAR = new byte[2] { 0x00, 0x00 };
                         //First step send 00 00 
                         sp.Write(SEND_CHAR, 0, SEND_CHAR.Length);
-                        // This value is never written; only costbytes follows the prefix.
                         SEND_CHAR = new byte[1] { 0x02 };
+                        sp.Write(SEND_CHAR, 0, SEND_CHAR.Length);
                         sp.Write(costbytes, 0, costbytes.Length);
                     }
                     finally { sp.Close(); }
@@ -154,8 +154,8 @@ namespace PelveNor
                             Array.Reverse(buf_resp, 12, 6);
                             // Dots are inserted from the highest index down so earlier inserts
                             // don't shift later positions. For "000123000456000789" the result is
-                            // "000.123000.456000.789", giving weight "000.123", price "000.456"
-                            // and sum "000.789".
+                            // "000.1230004.560007.89", giving weight "000.123", price "0004.56"
+                            // and sum "0007.89".
                             var res_c = string.Join("", buf_resp.Select(r => r.ToString())).Insert(16, ".").Insert(10, ".").Insert(3, ".");
                             res_val.sum = res_c.Substring(14, 7);
                             res_val.price = res_c.Substring(7, 7);
