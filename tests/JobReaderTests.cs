@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -60,12 +61,13 @@ namespace PelveNor.Tests
 
         protected JObject ResultOf(int jobid)
         {
-            while (true)
+            var waited = Stopwatch.StartNew();
+            while (results.TryTake(out var line, Math.Max(0, 30000 - (int)waited.ElapsedMilliseconds)))
             {
-                Assert.True(results.TryTake(out var line, 20000), "no result for job " + jobid + "; log: " + log);
                 var result = JObject.Parse(line);
                 if ((int)result["jobResultId"] == jobid) return (JObject)result["jobResult"];
             }
+            throw new TimeoutException("no result for job " + jobid + "; log: " + log);
         }
 
         public void Dispose()
@@ -100,6 +102,38 @@ namespace PelveNor.Tests
                     program.Kill();
                 }
             }
+        }
+
+        [Fact]
+        public void ScaleTakesThePriceAndReportsWeightPriceAndSum()
+        {
+            var scale = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/scale/scale"));
+            JobConfig.weightPort = Path.Combine(Path.GetTempPath(), "scale-" + port);
+            using (var socat = Process.Start(new ProcessStartInfo("socat", "PTY,link=" + JobConfig.weightPort + ",raw,echo=0 EXEC:'" + scale + " 1250'") { UseShellExecute = false }))
+            {
+                try
+                {
+                    for (var wait = 0; wait < 100 && !File.Exists(JobConfig.weightPort); wait++) Thread.Sleep(50);
+                    Run("{\"command\":\"setweightcost\",\"val\":\"001250\"}", "{\"command\":\"getweight\"}");
+                    Assert.Equal("OK", (string)ResultOf(1)["data"]["status"]);
+                    var weight = ResultOf(2)["data"];
+                    Assert.Equal(new[] { "success", "001.250", "0012.50", "0015.63" }, new[] { "status", "weight", "price", "sum" }.Select(key => (string)weight[key]));
+                }
+                finally
+                {
+                    socat.Kill();
+                }
+            }
+        }
+
+        [Fact]
+        public void GetWeightOnAMissingPortReportsTheReason()
+        {
+            JobConfig.weightPort = "/dev/no-such-scale";
+            Run("{\"command\":\"getweight\"}");
+            var weight = ResultOf(1)["data"];
+            Assert.Equal("error", (string)weight["status"]);
+            Assert.Equal("No such file or directory", (string)weight["errormessage"]);
         }
 
         [Fact]
