@@ -23,10 +23,10 @@ namespace PelveNor.Tests
     /// </summary>
     public class JobReaderTests : IDisposable
     {
-        protected readonly BlockingCollection<string> results = new BlockingCollection<string>();
-        protected readonly StringBuilder log = new StringBuilder();
-        protected readonly string keyFile = Path.GetTempFileName();
-        protected readonly int port;
+        private readonly BlockingCollection<string> results = new BlockingCollection<string>();
+        private readonly StringBuilder log = new StringBuilder();
+        private readonly string keyFile = Path.GetTempFileName();
+        private readonly int port;
         private readonly JobServer server;
         private readonly CancellationTokenSource cancellation = new CancellationTokenSource();
         private Task execute;
@@ -44,7 +44,7 @@ namespace PelveNor.Tests
             JobReader.JobResult = null;
         }
 
-        protected void Run(params string[] jobs)
+        private void Run(params string[] jobs)
         {
             foreach (var job in jobs)
                 server.Jobs.Enqueue(job);
@@ -59,7 +59,12 @@ namespace PelveNor.Tests
             if (str.StartsWith("Connect ERROR")) JobConfig.password = "secret";
         }
 
-        protected JObject ResultOf(int jobid)
+        private string Log()
+        {
+            lock (log) return log.ToString();
+        }
+
+        private JObject ResultOf(int jobid)
         {
             var waited = Stopwatch.StartNew();
             while (results.TryTake(out var line, Math.Max(0, 30000 - (int)waited.ElapsedMilliseconds)))
@@ -67,7 +72,7 @@ namespace PelveNor.Tests
                 var result = JObject.Parse(line);
                 if ((int)result["jobResultId"] == jobid) return (JObject)result["jobResult"];
             }
-            throw new TimeoutException("no result for job " + jobid + "; log: " + log);
+            throw new TimeoutException("no result for job " + jobid + "; log: " + Log());
         }
 
         public void Dispose()
@@ -141,7 +146,7 @@ namespace PelveNor.Tests
         {
             Run();
             Assert.Equal("ping ok", (string)ResultOf(0)["data"]);
-            Assert.Contains(" - OK\nВ роботi\n", log.ToString());
+            Assert.Contains(" - OK\nВ роботi\n", Log());
         }
 
         [Fact]
@@ -150,7 +155,7 @@ namespace PelveNor.Tests
             JobConfig.password = "wrong";
             Run(OpenShift);
             Assert.Equal("success", (string)ResultOf(1)["result"]);
-            Assert.Contains("Connect ERROR:(Unauthorized) wrong company, login or password", log.ToString());
+            Assert.Contains("Connect ERROR:(Unauthorized) wrong company, login or password", Log());
         }
 
         [Fact]
