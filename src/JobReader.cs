@@ -90,7 +90,7 @@ namespace PelveNor
                     var cookieKeys = cookie.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
                     foreach (var cookie_ in cookieKeys)
                     {
-                        var key_value = cookie_.Split(new string[] { "=" }, StringSplitOptions.RemoveEmptyEntries);
+                        var key_value = cookie_.Split(new string[] { "=" }, 2, StringSplitOptions.RemoveEmptyEntries);
                         if (key_value.Length >= 2 && key_value[0].ToLower() == "sk")
                             return key_value[1];
                     }
@@ -142,9 +142,9 @@ namespace PelveNor
             }
 
 
-            // Wait() rethrows a fault, which is caught above; the status check stops wait.Result
-            // from being read on a faulted task.
-            if (wait.Status != TaskStatus.Faulted)
+            // Wait() rethrows a fault or a timeout's cancellation, which is caught above; the status
+            // check stops wait.Result from being read on a task that did not complete.
+            if (wait.Status == TaskStatus.RanToCompletion)
             {
                 var response = wait.Result;
 
@@ -211,6 +211,9 @@ namespace PelveNor
                     relogin = JobReader.Login(writelog);
                     if (relogin)
                     {
+                        // Without a session no poll can carry a pending result, so a cancellation
+                        // ends the loop here.
+                        if (cancellToken.IsCancellationRequested) break;
                         Task.Delay(1000).Wait();
                         continue;
                     }
@@ -227,13 +230,11 @@ namespace PelveNor
                     httpMessage.Headers.Add("Cookie", "sk=" + authkey);
                     httpMessage.Method = HttpMethod.Post;
                     httpMessage.RequestUri = new Uri(JobConfig.url + "/system/getPrinserverJob");
-                    // Reading and clearing under the lock means a result stored by another thread
-                    // is sent exactly once.
+                    // The result is read under the lock here and cleared only once the server has
+                    // answered 200, so a poll that fails carries it again.
                     lock (JobResultLocker)
                     {
                         httpMessage.Content = new StringContent(JsonConvert.SerializeObject(new { fiscalname = JobConfig.fiscalname, jobResultId = LastJobId, jobResult = JobResult, localJobResultToken }), System.Text.Encoding.UTF8, "application/json");
-                        LastJobId = 0;
-                        JobResult = null;
                     }
                     Task<HttpResponseMessage> wait = null;
                     var wait_err = false;
@@ -269,6 +270,11 @@ namespace PelveNor
                             relogin = true;
                             Task.Delay(5000).Wait();
                             continue;
+                        }
+                        lock (JobResultLocker)
+                        {
+                            LastJobId = 0;
+                            JobResult = null;
                         }
 
                         var ReadAsStringAsync_result = response.Content.ReadAsStringAsync();

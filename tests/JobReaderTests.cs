@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -27,7 +28,8 @@ namespace PelveNor.Tests
         private readonly StringBuilder log = new StringBuilder();
         private readonly string keyFile = Path.GetTempFileName();
         private readonly int port;
-        private readonly JobServer server;
+        private JobServer server;
+        private bool restartAfterJob;
         private readonly CancellationTokenSource cancellation = new CancellationTokenSource();
         private Task execute;
 
@@ -57,6 +59,14 @@ namespace PelveNor.Tests
         {
             lock (log) log.Append(str).Append(wcr ? "\n" : "");
             if (str.StartsWith("Connect ERROR")) JobConfig.password = "secret";
+            // A restarted server has no session, so the poll that carries the job's result is refused.
+            if (restartAfterJob && str.StartsWith("response: {\"status\":\"job\""))
+            {
+                restartAfterJob = false;
+                server.Stop();
+                server = new JobServer(port, "acme", "cashier", "secret", results.Add);
+                server.Start();
+            }
         }
 
         private string Log()
@@ -156,6 +166,37 @@ namespace PelveNor.Tests
             Run(OpenShift);
             Assert.Equal("success", (string)ResultOf(1)["result"]);
             Assert.Contains("Connect ERROR:(Unauthorized) wrong company, login or password", Log());
+        }
+
+        [Fact]
+        public void ResultOfARefusedPollIsSentAgainAfterLogin()
+        {
+            restartAfterJob = true;
+            Run(OpenShift);
+            Assert.Equal("success", (string)ResultOf(1)["result"]);
+            Assert.Contains("error: Unauthorized", Log());
+        }
+
+        [Fact]
+        public void UnansweredLoginIsRetriedUntilClosing()
+        {
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            JobConfig.url = "http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port;
+            ServerClient.httpconnect = new HttpClient { Timeout = TimeSpan.FromSeconds(1) };
+            try
+            {
+                Run();
+                SpinWait.SpinUntil(() => Log().Contains("Невдалося отримати облiковi данi") || execute.IsCompleted, 10000);
+                cancellation.Cancel();
+                SpinWait.SpinUntil(() => execute.IsCompleted, 5000);
+                Assert.Equal(TaskStatus.RanToCompletion, execute.Status);
+            }
+            finally
+            {
+                ServerClient.httpconnect = null;
+                silent.Stop();
+            }
         }
 
         [Fact]
