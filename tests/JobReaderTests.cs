@@ -39,8 +39,7 @@ namespace PelveNor.Tests
             listener.Start();
             port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            server = new JobServer(port, "acme", "cashier", "secret", results.Add);
-            server.Start();
+            StartServer();
             Assert.True(JobConfig.readArguments(new[] { "company=acme", "login=cashier", "password=secret", "url=http://127.0.0.1:" + port,
                 "fiscalname=kasa1", "fiscaltype=CashalotApiBridge", "pathtocrt=" + keyFile }));
             JobReader.JobResult = null;
@@ -64,9 +63,14 @@ namespace PelveNor.Tests
             {
                 restartAfterJob = false;
                 server.Stop();
-                server = new JobServer(port, "acme", "cashier", "secret", results.Add);
-                server.Start();
+                StartServer();
             }
+        }
+
+        private void StartServer()
+        {
+            server = new JobServer(port, "acme", "cashier", "secret", results.Add);
+            server.Start();
         }
 
         private string Log()
