@@ -280,10 +280,10 @@ namespace PelveNor
                         var ReadAsStringAsync_result = response.Content.ReadAsStringAsync();
                         ReadAsStringAsync_result.Wait();
 
-                        var ResultStringless = ReadAsStringAsync_result.Result;
+                        var ResultString = ReadAsStringAsync_result.Result;
 
-                        var ResponceJob = JsonConvert.DeserializeObject<JobRequest>(ResultStringless);
-                        writelog("response: " + ResultStringless);
+                        var ResponceJob = JsonConvert.DeserializeObject<JobRequest>(ResultString);
+                        writelog("response: " + ResultString);
 
                         if (ResponceJob == null || (String.IsNullOrEmpty(ResponceJob.status)))
                         {
