@@ -142,7 +142,7 @@ namespace PelveNor
                             int Offset = 0;
                             // Read may return fewer characters than asked, so the loop keeps
                             // asking one at a time until all 18 arrive or ReadTimeout throws.
-                            while (Offset < 18)
+                            while (Offset < buf_resp.Length)
                             {
                                 int BytesRead = sp.Read(buf_resp, Offset, 1);
                                 Offset += BytesRead;
